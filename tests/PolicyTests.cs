@@ -21,7 +21,7 @@ public class PolicyTests : IDisposable {
 	}
 
 	public void Dispose() {
-		foreach (string f in new[] { "user", "machine", "broken" })
+		foreach (string f in new[] { "user", "machine", "broken", "empty" })
 			File.Delete(Folder + @"\WaveTest-" + f + ".xml");
 		Registry.CurrentUser.DeleteSubKeyTree(RegPath, false);
 		Registry.LocalMachine.DeleteSubKeyTree(RegPath, false);
@@ -43,6 +43,7 @@ public class PolicyTests : IDisposable {
 
 	[Fact]
 	public void Job1_LoadsDefinitionFilesAndSkipsBrokenOne() {
+		File.WriteAllText(Folder + @"\WaveTest-empty.xml", "<DomainRoot><CLASS>USER</CLASS><CATEGORY NAME=\"Wave\"><CATEGORY NAME=\"WaveTestEmpty\"/></CATEGORY></DomainRoot>");
 		PolicyAdministrator admin = new PolicyAdministrator();
 		PolicyDefinitionCollection user = admin.GetUserPolicyDefinitionCollections().Single(c => c.ApplicationName == App);
 		PolicyDefinitionCollection machine = admin.GetMachinePolicyDefinitionCollections().Single(c => c.ApplicationName == App);
@@ -51,6 +52,7 @@ public class PolicyTests : IDisposable {
 		Assert.Equal(CLASS.MACHINE, machine.CLASS);
 		Assert.Equal(new[] { "Flag", "Size", "Name" }, user.Cast<PolicyDefinition>().Select(d => d.POLICY.NAME));
 		Assert.Equal(3, machine.Count);
+		Assert.Empty(admin.GetUserPolicyDefinitionCollections().Single(c => c.ApplicationName == "WaveTestEmpty"));
 	}
 
 	[Fact]

@@ -207,11 +207,11 @@ namespace Wave.Configuration.Admin {
 						settings.ConformanceLevel = ConformanceLevel.Fragment;
 						settings.IgnoreWhitespace = true;
 						settings.IgnoreComments = true;
-						XmlReader reader = XmlReader.Create(f.FullName, settings);
-						DomainRoot policy = (DomainRoot)serializer.Read_DomainRoot(reader);
-						// The reader is closed only on success; a parse exception skips this line.
-						reader.Close();
-						res.Add(policy);
+						// The reader is closed also when the file does not parse.
+						using (XmlReader reader = XmlReader.Create(f.FullName, settings)) {
+							DomainRoot policy = (DomainRoot)serializer.Read_DomainRoot(reader);
+							res.Add(policy);
+						}
 					}
 					catch(Exception e) {
 						string s = "Error processing config file: " + f.FullName;
@@ -247,11 +247,13 @@ namespace Wave.Configuration.Admin {
 					app.ExecutableName = root.CATEGORY.CATEGORY1.EXENAME;
 					app.CLASS = type;
 					
-					// A nested CATEGORY with no POLICY elements leaves the array null, and foreach
-					// then throws.
-					foreach(POLICY policy in root.CATEGORY.CATEGORY1.POLICY) {
-						PolicyDefinition p = new PolicyDefinition(policy);
-						app.Add(p);
+					// A nested CATEGORY with no POLICY elements leaves the array null: the
+					// collection stays empty.
+					if (root.CATEGORY.CATEGORY1.POLICY != null) {
+						foreach(POLICY policy in root.CATEGORY.CATEGORY1.POLICY) {
+							PolicyDefinition p = new PolicyDefinition(policy);
+							app.Add(p);
+						}
 					}
 					
 					arr.Add(app);
