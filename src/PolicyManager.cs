@@ -45,14 +45,17 @@ namespace Wave.Configuration {
 				
 				Admin.PolicyDefinitionCollection[] user_policies = admin.GetUserPolicyDefinitionCollections();
 				for(int i = 0; i < user_policies.Length; i++) {
-					// Hashtable.Add throws on a duplicate application name, and that exception
-					// ends the loading of every later entry.
-					_user_policy_definitions.Add(user_policies[i].ApplicationName, user_policies[i]);
+					// Of two collections with the same application name, the first loaded is kept.
+					if (!_user_policy_definitions.ContainsKey(user_policies[i].ApplicationName)) {
+						_user_policy_definitions.Add(user_policies[i].ApplicationName, user_policies[i]);
+					}
 				}
 				
 				Admin.PolicyDefinitionCollection[] machine_policies = admin.GetMachinePolicyDefinitionCollections();
 				for(int i = 0; i < machine_policies.Length; i++) {
-					_machine_policy_definitions.Add(machine_policies[i].ApplicationName, machine_policies[i]);
+					if (!_machine_policy_definitions.ContainsKey(machine_policies[i].ApplicationName)) {
+						_machine_policy_definitions.Add(machine_policies[i].ApplicationName, machine_policies[i]);
+					}
 				}
 			}
 			catch(Exception e) {
@@ -99,14 +102,21 @@ namespace Wave.Configuration {
 		private Policy[] CreatePoliciesFromPolicyDefinition(Admin.PolicyDefinition definition, ISettingsManager manager) {
 			ArrayList policies = new ArrayList();
 
+			Policy policy;
 			if (definition.POLICY.VALUENAME != null) {
-				policies.Add(CreatePolicy(manager, definition.POLICY.VALUENAME.TYPE, definition.POLICY.WAVETYPE));
+				policy = CreatePolicy(manager, definition.POLICY.VALUENAME.TYPE, definition.POLICY.WAVETYPE);
+				if (policy != null) {
+					policies.Add(policy);
+				}
 			}
 
 			if (definition.POLICY.PART != null) {
 				foreach(Wave.Configuration.Admin.PART p in definition.POLICY.PART) {
 					// Every PART must have a VALUENAME, or this line throws.
-					policies.Add(CreatePolicy(manager, p.VALUENAME.TYPE, p.WAVETYPE));
+					policy = CreatePolicy(manager, p.VALUENAME.TYPE, p.WAVETYPE);
+					if (policy != null) {
+						policies.Add(policy);
+					}
 				}
 			}
 			
@@ -117,7 +127,7 @@ namespace Wave.Configuration {
 		}
 		
 		/// <summary>
-		/// An unknown or missing type returns null, and that null is then added to the collection.
+		/// An unknown or missing type returns null, and the caller leaves that policy out.
 		/// </summary>
 		private Policy CreatePolicy(ISettingsManager manager, string name, string type) {
 			Policy res = null;

@@ -21,7 +21,7 @@ public class PolicyTests : IDisposable {
 	}
 
 	public void Dispose() {
-		foreach (string f in new[] { "user", "machine", "broken", "empty" })
+		foreach (string f in new[] { "user", "machine", "broken", "empty", "copy" })
 			File.Delete(Folder + @"\WaveTest-" + f + ".xml");
 		Registry.CurrentUser.DeleteSubKeyTree(RegPath, false);
 		Registry.LocalMachine.DeleteSubKeyTree(RegPath, false);
@@ -57,6 +57,8 @@ public class PolicyTests : IDisposable {
 
 	[Fact]
 	public void Job2_ScopeCollectionHoldsTypedStoredValues() {
+		// A second user file for the same application leaves the machine definitions loaded.
+		File.WriteAllText(Folder + @"\WaveTest-copy.xml", Definition("USER"));
 		Store(Registry.CurrentUser, "WaveTestCount", "5");
 		Store(Registry.CurrentUser, "WaveTestName", "user");
 
