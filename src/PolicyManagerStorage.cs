@@ -93,6 +93,7 @@ namespace Wave.Configuration
 
 			// A null tvalue converted to a value type such as Int32 throws here.
 			key.SetValue(v, Convert.ChangeType(tvalue, type));
+			key.Close();
 		}
 
 		public void SetValues(string v, System.TypeCode type, object[] tvalues) 
@@ -103,9 +104,10 @@ namespace Wave.Configuration
 		{
 			string path = rkCurrentKey.Name + "\\" + strSubkey + "\\" + key;
 			try {
-				// Only the permission object is built and no demand is made, so this returns true
-				// unless the constructor throws, for example on a malformed path.
+				// The demand throws where the caller lacks the right, and so does the constructor
+				// on a malformed path.
 				RegistryPermission permission = new RegistryPermission(RegistryPermissionAccess.AllAccess, path);
+				permission.Demand();
 				return true;
 			}
 			catch(Exception) {
