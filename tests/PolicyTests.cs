@@ -42,7 +42,7 @@ public class PolicyTests : IDisposable {
 	}
 
 	[Fact]
-	public void Job1_LoadsDefinitionFilesAndSkipsBrokenOne() {
+	public void LoadsDefinitionFilesAndSkipsBrokenOne() {
 		File.WriteAllText(Folder + @"\WaveTest-empty.xml", "<DomainRoot><CLASS>USER</CLASS><CATEGORY NAME=\"Wave\"><CATEGORY NAME=\"WaveTestEmpty\"/></CATEGORY></DomainRoot>");
 		PolicyAdministrator admin = new PolicyAdministrator();
 		PolicyDefinitionCollection user = admin.GetUserPolicyDefinitionCollections().Single(c => c.ApplicationName == App);
@@ -56,7 +56,7 @@ public class PolicyTests : IDisposable {
 	}
 
 	[Fact]
-	public void Job2_ScopeCollectionHoldsTypedStoredValues() {
+	public void ScopeCollectionHoldsTypedStoredValues() {
 		// A second user file for the same application leaves the machine definitions loaded.
 		File.WriteAllText(Folder + @"\WaveTest-copy.xml", Definition("USER"));
 		Store(Registry.CurrentUser, "WaveTestCount", "5");
@@ -77,7 +77,7 @@ public class PolicyTests : IDisposable {
 	}
 
 	[Fact]
-	public void Job3_BothTakesSetMachineValueAndUserValueWhereMachineIsNull() {
+	public void BothTakesSetMachineValueAndUserValueWhereMachineIsNull() {
 		Store(Registry.LocalMachine, "WaveTestName", "machine");
 		Store(Registry.CurrentUser, "WaveTestName", "user");
 		Store(Registry.CurrentUser, "WaveTestCount", 3);
@@ -91,7 +91,7 @@ public class PolicyTests : IDisposable {
 	}
 
 	[Fact]
-	public void Job4_GetValueGivesEffectiveValueAndUnknownKeyThrows() {
+	public void GetValueGivesEffectiveValueAndUnknownKeyThrows() {
 		Store(Registry.CurrentUser, "WaveTestName", "user");
 		SimplePolicyManager simple = new SimplePolicyManager();
 
@@ -100,7 +100,7 @@ public class PolicyTests : IDisposable {
 	}
 
 	[Fact]
-	public void Job5_SetValueStoresTypedUserValues() {
+	public void SetValueStoresTypedUserValues() {
 		SimplePolicyManager simple = new SimplePolicyManager();
 		simple.SetValue(App, "WaveTestFlag", true);
 		simple.SetValue(App, "WaveTestCount", 7);
@@ -119,14 +119,14 @@ public class PolicyTests : IDisposable {
 	}
 
 	[Fact]
-	public void Job6_IsOverriddenWhenMachineValueIsSet() {
+	public void IsOverriddenWhenMachineValueIsSet() {
 		Assert.False(new SimplePolicyManager().IsOverridden(App, "WaveTestFlag"));
 		Store(Registry.LocalMachine, "WaveTestFlag", "yes");
 		Assert.True(new SimplePolicyManager().IsOverridden(App, "WaveTestFlag"));
 	}
 
 	[Fact]
-	public void Job7_RemoveClearsStoredValue() {
+	public void RemoveClearsStoredValue() {
 		Store(Registry.CurrentUser, "WaveTestName", "user");
 		new PolicyManager().GetPolicyCollection(App, PolicyManager.Scope.USER)["WaveTestName"].Remove();
 
@@ -134,7 +134,7 @@ public class PolicyTests : IDisposable {
 	}
 
 	[Fact]
-	public void Job8_ConfigFileValueIsAddedReplacedAndReadBehindRegistry() {
+	public void ConfigFileValueIsAddedReplacedAndReadBehindRegistry() {
 		ConfigFile(Wave.Configuration.Type.UserSettingsFile, UserSettingsManager.GetManager(), PolicyManager.Scope.USER);
 		ConfigFile(Wave.Configuration.Type.AppStartupConfigFile, AppSettingsManager.GetManager(), PolicyManager.Scope.MACHINE);
 	}
