@@ -39,13 +39,13 @@ namespace Wave.Configuration {
 			}
 		}
 
-		public Policy(ISettingsManager manager, object content, string caption, PolicyManager.TypeCode code) {
+		public Policy(ISettingsManager manager, object value, string key, PolicyManager.TypeCode code) {
 			_manager = manager;
 			_code = code;
-			// content is null when the stored value could not be read, and a null Value marks a
+			// value is null when the stored value could not be read, and a null Value marks a
 			// setting with nothing set.
-			_value = content;
-			_key = caption;
+			_value = value;
+			_key = key;
 			_mutable = true;
 		}
 

@@ -13,10 +13,10 @@ namespace Wave.Configuration {
 		public PolicyCollection() {
 		}
 
-		public Policy this [string index] {
+		public Policy this [string key] {
 			get {
 				foreach(Policy p in InnerList) {
-					if (p.Key == index){ 
+					if (p.Key == key){ 
 						return p;
 					}
 				}
