@@ -182,9 +182,9 @@ namespace Wave.Configuration.Admin {
 			string common_path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 			// Definition files live in the shared application data folder under a fixed vendor
 			// subfolder; if that folder is missing, no policies are loaded.
-			string mod_path = common_path + @"\Wave Systems Corp\Common";
-			string modpolpath = mod_path + @"\policies";
-			DirectoryInfo dir = new DirectoryInfo(modpolpath);
+			string vendor_path = common_path + @"\Wave Systems Corp\Common";
+			string policy_path = vendor_path + @"\policies";
+			DirectoryInfo dir = new DirectoryInfo(policy_path);
 			
 			if (dir.Exists) {
 				// If the serializer cannot be built, the error is logged and an empty list is
