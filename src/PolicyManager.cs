@@ -111,7 +111,7 @@ namespace Wave.Configuration {
 			}
 
 			if (definition.POLICY.PART != null) {
-				foreach(Wave.Configuration.Admin.PART p in definition.POLICY.PART) {
+				foreach(Admin.PART p in definition.POLICY.PART) {
 					// Every PART must have a VALUENAME, or this line throws.
 					policy = CreatePolicy(manager, p.VALUENAME.TYPE, p.WAVETYPE);
 					if (policy != null) {
